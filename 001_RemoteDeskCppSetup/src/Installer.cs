@@ -198,6 +198,41 @@ static class Installer {
  }
 
  /// <summary>
+ /// Undoes Install: the service, the running app, the firewall rules, the SAS policy value only
+ /// where this installer's marker says it added it, the shortcuts, the files (the running setup
+ /// once it exits) and the uninstall key. Returns "" or a user-facing message, as Install does.
+ /// </summary>
+ public static string Uninstall(){
+  try{
+   string folder=ReadInstallLocation();
+   if(folder.Length==0)throw new InvalidOperationException("Covalence Remote Access no está instalado en este equipo.");
+   ServiceManager.StopIfInstalled(ServiceName);
+   ServiceManager.Delete(ServiceName);
+   CloseRunningApp(folder);
+   RemoveFirewallRules();
+   using(var hklm=RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,RegistryView.Registry64)){
+    bool addedSas;
+    using(var u=hklm.OpenSubKey(UninstallKey))addedSas=u?.GetValue(SasPolicyMarker) is int marker&&marker==1;
+    if(addedSas)using(var k=hklm.OpenSubKey(SasPolicyKey,true))k?.DeleteValue(SasPolicyValue,false);
+   }
+   string publisherFolder=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),"Covalence");
+   foreach(string name in new[]{"Covalence Host.lnk","Covalence Remote Access.lnk"}){TryDelete(Path.Combine(publisherFolder,name));TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory),name));}
+   try{if(Directory.Exists(publisherFolder)&&!Directory.EnumerateFileSystemEntries(publisherFolder).Any())Directory.Delete(publisherFolder);}catch{}
+   string setup=Process.GetCurrentProcess().MainModule.FileName;
+   if(Directory.Exists(folder))foreach(string entry in Directory.EnumerateFileSystemEntries(folder)){
+    if(string.Equals(Path.GetFullPath(entry),Path.GetFullPath(setup),StringComparison.OrdinalIgnoreCase))continue;
+    if(Directory.Exists(entry))Directory.Delete(entry,true);else File.Delete(entry);
+   }
+   Registry.LocalMachine.DeleteSubKeyTree(UninstallKey,false);
+   NotifyShellIconsChanged();
+   if(string.Equals(Path.GetDirectoryName(Path.GetFullPath(setup)),Path.GetFullPath(folder),StringComparison.OrdinalIgnoreCase))DeleteSetupAfterExit();
+   return string.Empty;
+  }catch(Exception x){
+   return x is Win32Exception?(x.Message+"\n\nComprobá que el servicio no esté bloqueado y volvé a ejecutar el instalador como administrador."):x.Message;
+  }
+ }
+
+ /// <summary>
  /// Requested wins over Enabled. When neither is a DWORD, boot access defaults to on.
  /// </summary>
  internal static bool ReadBootAccessChoice(){
@@ -329,6 +364,7 @@ static class Installer {
    }
    // Rules under an earlier name are removed.
    RunNetsh("advfirewall firewall delete rule name=\"RemoteDesk P2P UDP\"");
+   RemoveBlockingRules(new[]{appExe,Path.Combine(dir,"RemoteDeskUiAccess.exe")});
   }catch{}
  }
  internal static void RemoveFirewallRules(){
