@@ -5,12 +5,14 @@
 # release.json (the signed release authorization) and notes.txt, the files the stand-in update
 # server serves. The release key is release-key.pem beside this script; the code-signing
 # certificate, the stand-in CA and the server's TLS certificate are made on first use in
-# stubs/out/keys (the CA is added to Mono's trust with cert-sync --user).
+# stubs/out/keys (the CA is added to Mono's trust with cert-sync --user), and the WinVerifyTrust
+# stand-in is built as stubs/out/lib/libwintrust.so.
 set -euo pipefail
 version=$1 edition=${2:-full} out=$(realpath -m "$3")
 here=$(cd "$(dirname "$0")" && pwd) root=$(cd "$(dirname "$0")/../.." && pwd)
 keys=$root/stubs/out/keys
-mkdir -p "$keys" "$out/payload"
+mkdir -p "$keys" "$root/stubs/out/lib" "$out/payload"
+gcc -O2 -shared -fPIC -o "$root/stubs/out/lib/libwintrust.so" "$root/stubs/wintrust/wintrust.c"
 if [ ! -f "$keys/codesign.pem" ]; then
   openssl req -x509 -newkey rsa:3072 -nodes -days 3650 -subj "/CN=Covalence stand-in publisher" \
     -addext extendedKeyUsage=codeSigning -keyout "$keys/codesign.key" -out "$keys/codesign.pem" 2>/dev/null
