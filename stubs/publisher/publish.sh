@@ -16,7 +16,7 @@ gcc -O2 -shared -fPIC -o "$root/stubs/out/lib/libwintrust.so" "$root/stubs/wintr
 if [ ! -f "$keys/codesign.pem" ]; then
   openssl req -x509 -newkey rsa:3072 -nodes -days 3650 -subj "/CN=Covalence stand-in publisher" \
     -addext extendedKeyUsage=codeSigning -keyout "$keys/codesign.key" -out "$keys/codesign.pem" 2>/dev/null
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Covalence stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Covalence stand-in CA $(date +%s%N)" \
     -keyout "$keys/ca.key" -out "$keys/ca.pem" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=remotedesk-updates.example" -keyout "$keys/server.key" -out "$keys/server.csr" 2>/dev/null
   openssl x509 -req -in "$keys/server.csr" -CA "$keys/ca.pem" -CAkey "$keys/ca.key" -CAcreateserial -days 3650 \
