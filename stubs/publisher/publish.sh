@@ -5,7 +5,7 @@
 # release.json (the signed release authorization) and notes.txt, the files the stand-in update
 # server serves. The release key is release-key.pem beside this script; the code-signing
 # certificate, the stand-in CA and the server's TLS certificate are made on first use in
-# stubs/out/keys (the CA is added to Mono's trust with cert-sync --user), and the WinVerifyTrust
+# stubs/out/keys (the CA is added to the user's Mono trust with cert-sync --user at each run), and the WinVerifyTrust
 # stand-in is built as stubs/out/lib/libwintrust.so.
 set -euo pipefail
 version=$1 edition=${2:-full} out=$(realpath -m "$3")
@@ -21,8 +21,8 @@ if [ ! -f "$keys/codesign.pem" ]; then
   openssl req -newkey rsa:2048 -nodes -subj "/CN=remotedesk-updates.example" -keyout "$keys/server.key" -out "$keys/server.csr" 2>/dev/null
   openssl x509 -req -in "$keys/server.csr" -CA "$keys/ca.pem" -CAkey "$keys/ca.key" -CAcreateserial -days 3650 \
     -extfile <(printf 'subjectAltName=DNS:remotedesk-updates.example\nextendedKeyUsage=serverAuth') -out "$keys/server.pem" 2>/dev/null
-  cert-sync --user "$keys/ca.pem" >/dev/null
 fi
+cert-sync --user "$keys/ca.pem" >/dev/null
 # SHA-256 of the certificate's public key as X509Certificate2.GetPublicKey gives it (PKCS#1).
 publisher=$(openssl x509 -in "$keys/codesign.pem" -pubkey -noout | openssl rsa -pubin -RSAPublicKey_out -outform DER 2>/dev/null | sha256sum | cut -c1-64)
 sign() { osslsigncode sign -certs "$keys/codesign.pem" -key "$keys/codesign.key" -in "$1" -out "$1.signed" >/dev/null && mv "$1.signed" "$1"; }

@@ -34,6 +34,18 @@ namespace RemoteDesk.Tests
         }
 
         [Fact]
+        public void InteractiveInstallAndUserUpdateStayInTheirWindows()
+        {
+            // The user update cannot install here, so its window shows the error until it is closed.
+            foreach (string arguments in new[] { "", " --apply-update --wait-pid 0 --target-version B300" })
+                using (var window = Support.Start("mono", $"'{Path.Combine(Support.Bin, "RemoteDeskCppSetup.exe")}'" + arguments))
+                {
+                    try { Assert.False(window.WaitForExit(3000)); }
+                    finally { window.Kill(); }
+                }
+        }
+
+        [Fact]
         public void HostUpdateEndsInPhaseErrorWhenTheFolderCannotTakeIt()
         {
             Support.ClearAgent();
