@@ -188,8 +188,7 @@ static class Installer {
     return string.Empty;
    }
   }catch(Exception x){
-   // Win32 errors, typically from service control, get an added hint to rerun as administrator.
-   return x is Win32Exception?(x.Message+"\n\nComprobá que el servicio no esté bloqueado y volvé a ejecutar el instalador como administrador."):x.Message;
+   return Failure(x);
   }finally{
    // Cleanup errors are ignored so the mutex is always released.
    try{if(Directory.Exists(staging))Directory.Delete(staging,true);}catch{}
@@ -228,9 +227,13 @@ static class Installer {
    if(string.Equals(Path.GetDirectoryName(Path.GetFullPath(setup)),Path.GetFullPath(folder),StringComparison.OrdinalIgnoreCase))DeleteSetupAfterExit();
    return string.Empty;
   }catch(Exception x){
-   return x is Win32Exception?(x.Message+"\n\nComprobá que el servicio no esté bloqueado y volvé a ejecutar el instalador como administrador."):x.Message;
+   return Failure(x);
   }
  }
+ /// <summary>
+ /// Win32 errors, typically from service control, get an added hint to rerun as administrator.
+ /// </summary>
+ static string Failure(Exception x)=>x is Win32Exception?(x.Message+"\n\nComprobá que el servicio no esté bloqueado y volvé a ejecutar el instalador como administrador."):x.Message;
 
  /// <summary>
  /// Requested wins over Enabled. When neither is a DWORD, boot access defaults to on.
