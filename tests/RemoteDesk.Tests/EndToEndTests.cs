@@ -31,12 +31,12 @@ namespace RemoteDesk.Tests
 
         private Process server;
 
-        /// <summary>Serves a copy of the release, changed first by before and after the start by after, in place of the last one served.</summary>
+        /// <summary>Serves a copy of the release, changed first by before and after the start by after, in place of the last one served, once that one has exited.</summary>
         internal int Serve(Action<string> before = null, Action<string> after = null)
         {
             Stop();
             string copy = Support.Temp();
-            foreach (string name in new[] { "RemoteDeskCppSetup.exe", "release.json", "notes.txt" }) File.Copy(Path.Combine(Folder, name), Path.Combine(copy, name));
+            foreach (string name in new[] { "RemoteDeskCppSetup.exe", "release.json", "notes.txt" }) Support.Copy(Path.Combine(Folder, name), Path.Combine(copy, name));
             before?.Invoke(copy);
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
@@ -52,7 +52,7 @@ namespace RemoteDesk.Tests
 
         private void Stop()
         {
-            if (server != null && !server.HasExited) server.Kill();
+            if (server != null && !server.HasExited) { server.Kill(); server.WaitForExit(); }
             server?.Dispose();
         }
 

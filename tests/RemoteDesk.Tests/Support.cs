@@ -33,13 +33,16 @@ namespace RemoteDesk.Tests
         internal static string InstallFolder(string version, string service = null, string edition = null)
         {
             string folder = Temp();
-            File.Copy(Path.Combine(Bin, "RemoteDeskUpdater.exe"), Path.Combine(folder, "RemoteDeskUpdater.exe"));
+            Copy(Path.Combine(Bin, "RemoteDeskUpdater.exe"), Path.Combine(folder, "RemoteDeskUpdater.exe"));
             if (service == null) File.WriteAllText(Path.Combine(folder, "RemoteDeskCpp.exe"), "");
-            else File.Copy(service, Path.Combine(folder, "RemoteDeskCpp.exe"));
+            else Copy(service, Path.Combine(folder, "RemoteDeskCpp.exe"));
             File.WriteAllText(Path.Combine(folder, "RemoteDeskVersion.txt"), version);
             if (edition != null) File.WriteAllText(Path.Combine(folder, "RemoteDeskEdition.txt"), edition);
             return folder;
         }
+
+        /// <summary>Copies with cp, mode included: Mono's File.Copy can spin for ever in the test host.</summary>
+        internal static void Copy(string from, string to) => Shell($"cp '{from}' '{to}'");
 
         /// <summary>A user whose config and state live in their own folders; Mono's trusted certificates stay the machine user's.</summary>
         internal static Dictionary<string, string> User(string home, string config)
