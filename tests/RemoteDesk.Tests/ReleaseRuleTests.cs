@@ -57,7 +57,9 @@ namespace RemoteDesk.Tests
             {
                 try
                 {
-                    using (var entry = hklm.CreateSubKey(key)) { entry.SetValue("InstallLocation", folder + "/elsewhere"); entry.SetValue("DisplayVersion", "B260"); }
+                    using (var entry = hklm.CreateSubKey(key)) entry.SetValue("DisplayVersion", "B260");
+                    Assert.Equal("B250", UpdateSafety.InstalledVersion(folder));
+                    using (var entry = hklm.CreateSubKey(key)) entry.SetValue("InstallLocation", folder + "/elsewhere");
                     Assert.Equal("B250", UpdateSafety.InstalledVersion(folder));
                     using (var entry = hklm.CreateSubKey(key)) entry.SetValue("InstallLocation", folder);
                     Assert.Equal("B260", UpdateSafety.InstalledVersion(folder));

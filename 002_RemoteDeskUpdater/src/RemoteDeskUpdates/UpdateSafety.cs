@@ -88,7 +88,7 @@ internal static class UpdateSafety {
         // reported. The uninstall entry is used only when its InstallLocation matches this folder.
         if(product.Length>0) b=Math.Max(b,Build(product));
         using(RegistryKey k=RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,RegistryView.Registry64).OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\RemoteDeskCpp")) {
-            if(k!=null && string.Equals(Path.GetFullPath(Convert.ToString(k.GetValue("InstallLocation"))??".").TrimEnd('\\'),Path.GetFullPath(folder).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase)) { string version=Convert.ToString(k.GetValue("DisplayVersion"))??""; if(version.Length>0) b=Math.Max(b,Build(version)); }
+            if(k!=null && string.Equals(Path.GetFullPath(Convert.ToString(k.GetValue("InstallLocation","."))).TrimEnd('\\'),Path.GetFullPath(folder).TrimEnd('\\'),StringComparison.OrdinalIgnoreCase)) { string version=Convert.ToString(k.GetValue("DisplayVersion"))??""; if(version.Length>0) b=Math.Max(b,Build(version)); }
         }
         return "B"+b.ToString(CultureInfo.InvariantCulture);
     }
