@@ -33,7 +33,7 @@ fields() { # the fields both authorizations share: purpose, file hash and size
     "$1" "$version" "$(sha "$2")" "$(size "$2")" "$publisher" "$(date -u -d '-1 minute' +%FT%TZ)" "$(date -u -d '+90 days' +%FT%TZ)"
   [ "$edition" = host ] && printf ',"edition":"host"' || true
 }
-dotnet build "$root/002_RemoteDeskUpdater/RemoteDeskUpdater.csproj" -nologo -v q -o "$out/build/updater" >/dev/null
+dotnet build "$root/RemoteDeskUpdater/RemoteDeskUpdater.csproj" -nologo -v q -o "$out/build/updater" >/dev/null
 cd "$out/payload"
 cp "$out/build/updater/RemoteDeskUpdater.exe" . && sign RemoteDeskUpdater.exe
 gcc -O2 -o RemoteDeskCpp.exe "$root/stubs/service/RemoteDeskCpp.c" && cp RemoteDeskCpp.exe RemoteDeskUiAccess.exe
@@ -43,7 +43,7 @@ files=$(for f in *; do printf '{"name":"%s","sha256":"%s","sizeBytes":%s},' "$f"
 gcab -c -n "$out/payload.cab" ./*
 printf '{%s,"files":[%s]}' "$(fields payload "$out/payload.cab")" "${files%,}" > "$out/payload.json"
 cd "$out" && "$here/envelope.sh" payload.json > authorization.json
-dotnet build "$root/001_RemoteDeskCppSetup/RemoteDeskCppSetup.csproj" -nologo -v q -p:PayloadDir="$out" -o "$out/build/setup" >/dev/null
+dotnet build "$root/RemoteDeskCppSetup/RemoteDeskCppSetup.csproj" -nologo -v q -p:PayloadDir="$out" -o "$out/build/setup" >/dev/null
 cp build/setup/RemoteDeskCppSetup.exe . && sign RemoteDeskCppSetup.exe
 printf '{%s}' "$(fields release RemoteDeskCppSetup.exe)" > release-payload.json
 "$here/envelope.sh" release-payload.json > release.json
