@@ -228,7 +228,7 @@ namespace RemoteDeskUpdater
             long size = Convert.ToInt64(latest["sizeBytes"], CultureInfo.InvariantCulture);
             // The installer must be between 4 KiB and 100 MiB; anything outside that range is
             // refused before downloading.
-            if (size < 4096 || size > 104857600) throw new InvalidOperationException("Tamaño del instalador fuera del límite permitido.");
+            if (size < 4096 || size > RemoteDeskUpdates.UpdateSafety.MaxPackageBytes) throw new InvalidOperationException("Tamaño del instalador fuera del límite permitido.");
             string download = ReadString(latest, "downloadUrl");
             // The download path must be exactly the expected relative route for this version, so
             // the request can never reach another path or host.
