@@ -115,10 +115,9 @@ static class Installer {
      UpdateSafety.ReplaceInstalledFile(source,dest);
     }
     if(!File.Exists(appExe))throw new InvalidOperationException("No se encontró RemoteDeskCpp.exe en el paquete.");
-    string selfSetup=Process.GetCurrentProcess().MainModule.FileName;
     // With no explicit profile, the installer looks for RemoteDeskProvisioning.json next to the
     // running setup executable.
-    string setupProfile=provisioningProfile??Path.Combine(Path.GetDirectoryName(selfSetup),"RemoteDeskProvisioning.json");
+    string setupProfile=provisioningProfile??Path.Combine(Path.GetDirectoryName(setupPath),"RemoteDeskProvisioning.json");
     if(File.Exists(setupProfile)){
      string copiedProfile=Path.Combine(folder,"RemoteDeskProvisioning.json");
      // Copying is skipped when the profile is already the installed copy, so a file is never
@@ -148,25 +147,24 @@ static class Installer {
      Directory.CreateDirectory(publisherFolder);
      string shortcutName=expected.Edition=="host"?"Covalence Host.lnk":"Covalence Remote Access.lnk";
      string startShortcut=Path.Combine(publisherFolder,shortcutName);
-     string desktopShortcut2=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory),shortcutName);
+     string desktopShortcutPath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory),shortcutName);
      // En actualizaciones silenciosas los accesos ya existen: omitirlos evita
      // que el transporte COM de Windows aborte el motor antes de copiar la versión.
      if(!noninteractiveUpdate||!File.Exists(startShortcut))CreateShortcut(startShortcut,appExe);
      // The desktop shortcut is removed only in interactive runs where the box is unchecked. Silent
      // updates leave it as it is.
-     if(desktopShortcut){if(!noninteractiveUpdate||!File.Exists(desktopShortcut2))CreateShortcut(desktopShortcut2,appExe);}else if(!noninteractiveUpdate)TryDelete(desktopShortcut2);
+     if(desktopShortcut){if(!noninteractiveUpdate||!File.Exists(desktopShortcutPath))CreateShortcut(desktopShortcutPath,appExe);}else if(!noninteractiveUpdate)TryDelete(desktopShortcutPath);
      // Retira accesos directos de instalaciones anteriores.
      TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory),"RemoteDesk.lnk"));
-     TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),FirewallRuleName,"RemoteDesk.lnk"));
+     TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),"RemoteDesk","RemoteDesk.lnk"));
     }catch(Exception ex)when(noninteractiveUpdate&&(ex is System.Runtime.InteropServices.COMException||ex is IOException||ex is UnauthorizedAccessException)){
      progress.Report((77,string.Format("Windows no pudo actualizar un acceso directo (0x{0:X8}). Continuando…",ex.HResult)));
     }
     progress.Report((87,"Registrando Covalence Remote Access en Aplicaciones instaladas…"));
     string selfExe=Path.Combine(folder,"RemoteDeskCppSetup.exe");
-    string currentSetup=Process.GetCurrentProcess().MainModule.FileName;
     // Copies the running setup into the install folder so the uninstall entry can call it. The
     // copy is skipped when already running from there.
-    if(!Path.GetFullPath(currentSetup).Equals(Path.GetFullPath(selfExe),StringComparison.OrdinalIgnoreCase))UpdateSafety.ReplaceInstalledFile(currentSetup,selfExe);
+    if(!Path.GetFullPath(setupPath).Equals(Path.GetFullPath(selfExe),StringComparison.OrdinalIgnoreCase))UpdateSafety.ReplaceInstalledFile(setupPath,selfExe);
     progress.Report((92,"Configurando Ctrl+Alt+Supr remoto…"));
     ConfigureSecureAttentionPolicy();
     progress.Report((94,"Permitiendo Covalence Remote Access en el firewall (conexión directa LAN)…"));
