@@ -133,7 +133,7 @@ static class Installer {
       foreach(WellKnownSidType sid in new[]{WellKnownSidType.LocalSystemSid,WellKnownSidType.BuiltinAdministratorsSid}){
        profileSecurity.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(new SecurityIdentifier(sid,null),System.Security.AccessControl.FileSystemRights.FullControl,System.Security.AccessControl.AccessControlType.Allow));
       }
-      System.IO.File.SetAccessControl(copiedProfile,profileSecurity);
+      File.SetAccessControl(copiedProfile,profileSecurity);
      }
     }
     progress.Report((60,"Registrando el servicio como LocalSystem…"));
@@ -157,7 +157,7 @@ static class Installer {
      // Retira accesos directos de instalaciones anteriores.
      TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory),"RemoteDesk.lnk"));
      TryDelete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms),"RemoteDesk","RemoteDesk.lnk"));
-    }catch(Exception ex)when(noninteractiveUpdate&&(ex is System.Runtime.InteropServices.COMException||ex is IOException||ex is UnauthorizedAccessException)){
+    }catch(Exception ex)when(noninteractiveUpdate&&(ex is COMException||ex is IOException||ex is UnauthorizedAccessException)){
      progress.Report((77,string.Format("Windows no pudo actualizar un acceso directo (0x{0:X8}). Continuando…",ex.HResult)));
     }
     progress.Report((87,"Registrando Covalence Remote Access en Aplicaciones instaladas…"));
@@ -291,8 +291,8 @@ static class Installer {
  static void CloseRunningApp(string folder){
              // Only processes whose image lives in the target folder are closed. Processes that
              // cannot be inspected are skipped.
-             foreach(var p in System.Diagnostics.Process.GetProcessesByName("RemoteDeskCpp").Concat(System.Diagnostics.Process.GetProcessesByName("RemoteDeskUiAccess"))) using(p){ try{
-                    string current=System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(p.MainModule?.FileName??""));
+             foreach(var p in Process.GetProcessesByName("RemoteDeskCpp").Concat(Process.GetProcessesByName("RemoteDeskUiAccess"))) using(p){ try{
+                    string current=Path.GetDirectoryName(Path.GetFullPath(p.MainModule?.FileName??""));
                     if(!string.Equals(current,folder,StringComparison.OrdinalIgnoreCase))continue;
                 }catch(InvalidOperationException) {
   continue;

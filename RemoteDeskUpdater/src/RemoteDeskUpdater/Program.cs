@@ -376,7 +376,7 @@ namespace RemoteDeskUpdater
             // The decrypted bytes are cleared in the finally block below once they have been
             // parsed. The protection scope follows the mode: machine scope for the host, user
             // scope otherwise.
-            byte[] protectedBytes = System.Security.Cryptography.ProtectedData.Unprotect(
+            byte[] protectedBytes = ProtectedData.Unprotect(
                 Convert.FromBase64String(protectedCredentials), null,
                 machineHost ? DataProtectionScope.LocalMachine : DataProtectionScope.CurrentUser);
             try

@@ -37,7 +37,7 @@ internal static class UpdateSafety {
             // A root owned by someone other than SYSTEM or Administrators is accepted only if the
             // current process is an administrator and is itself the owner. The ACL is then reset
             // to protected.
-            if(!owner.Equals(system) && !owner.Equals(admins)) { var current=System.Security.Principal.WindowsIdentity.GetCurrent(); if(!new WindowsPrincipal(current).IsInRole(System.Security.Principal.WindowsBuiltInRole.Administrator) || !owner.Equals(current.User)) throw new InvalidOperationException("Propietario inesperado del directorio de actualización."); }
+            if(!owner.Equals(system) && !owner.Equals(admins)) { var current=WindowsIdentity.GetCurrent(); if(!new WindowsPrincipal(current).IsInRole(WindowsBuiltInRole.Administrator) || !owner.Equals(current.User)) throw new InvalidOperationException("Propietario inesperado del directorio de actualización."); }
             Directory.SetAccessControl(root,security);
         } else Directory.CreateDirectory(root,security);
         // Each call gets a new GUID-named subfolder, so concurrent or leftover runs never share a
