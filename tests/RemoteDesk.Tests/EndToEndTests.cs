@@ -64,7 +64,7 @@ namespace RemoteDesk.Tests
         }
     }
 
-    /// <summary>Jobs 5, 7 and 8 against the stand-in server, publisher, expand.exe, WinVerifyTrust and service.</summary>
+    /// <summary>The user check and the host check and install against the stand-in server, publisher, expand.exe, WinVerifyTrust and service.</summary>
     public class EndToEndTests : IClassFixture<StandInRelease>
     {
         private readonly StandInRelease release;
