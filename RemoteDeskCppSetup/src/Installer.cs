@@ -353,7 +353,8 @@ static class Installer {
  static void ConfigureFirewall(string appExe){
   try{
    string dir=Path.GetDirectoryName(appExe);
-   foreach(var program in new[]{appExe,Path.Combine(dir,"RemoteDeskUiAccess.exe")}){
+   var programs=new[]{appExe,Path.Combine(dir,"RemoteDeskUiAccess.exe")};
+   foreach(var program in programs){
    if(!File.Exists(program))continue;
    // The rules for this program are deleted first, so repeated installs do not pile up duplicate
    // rules.
@@ -365,7 +366,7 @@ static class Installer {
    }
    // Rules under an earlier name are removed.
    RunNetsh("advfirewall firewall delete rule name=\"RemoteDesk P2P UDP\"");
-   RemoveBlockingRules(new[]{appExe,Path.Combine(dir,"RemoteDeskUiAccess.exe")});
+   RemoveBlockingRules(programs);
   }catch{}
  }
  internal static void RemoveFirewallRules(){
